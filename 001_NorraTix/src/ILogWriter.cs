@@ -22,6 +22,8 @@ namespace NorraTix
         Trace = 2,
         Info = 4,
         Error = 8,
-        All = 16
+        All = 16,
+        Warn = 32,
+        Debug = 64
     }
 }

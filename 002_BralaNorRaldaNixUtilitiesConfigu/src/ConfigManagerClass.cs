@@ -281,7 +281,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			}
 			catch (System.Exception ex)
 			{
-				pLog.Log("GetAppConfigValue: Exception thrown reading string from existing config value, returning default (" + defaultValue.ToString() + ") instead. KeyName = " + pKeyName + ". Ex = " + ex.Message, LogLevel.warm);
+				pLog.Log("GetAppConfigValue: Exception thrown reading string from existing config value, returning default (" + defaultValue.ToString() + ") instead. KeyName = " + pKeyName + ". Ex = " + ex.Message, LogLevel.Warn);
 			}
 			
 			return retVal;
@@ -302,7 +302,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			}
 			catch (System.Exception ex)
 			{
-				pLog.Log(GetConfigValueErrorMsg("Int32", pKeyName, strVal, defaultValue.ToString(), ex.Message), LogLevel.warm);
+				pLog.Log(GetConfigValueErrorMsg("Int32", pKeyName, strVal, defaultValue.ToString(), ex.Message), LogLevel.Warn);
 			}
 			return retVal;
 		}
@@ -323,7 +323,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			}
 			catch (System.Exception ex)
 			{
-				pLog.Log(GetConfigValueErrorMsg("float", pKeyName, strVal, defaultValue.ToString(), ex.Message), LogLevel.warm);
+				pLog.Log(GetConfigValueErrorMsg("float", pKeyName, strVal, defaultValue.ToString(), ex.Message), LogLevel.Warn);
 			}
 			return retVal;
 		}
@@ -344,7 +344,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			}
 			catch (System.Exception ex)
 			{
-				pLog.Log(GetConfigValueErrorMsg("bool", pKeyName, strVal, defaultValue.ToString(), ex.Message), LogLevel.warm);
+				pLog.Log(GetConfigValueErrorMsg("bool", pKeyName, strVal, defaultValue.ToString(), ex.Message), LogLevel.Warn);
 			}
 			return retVal;
 		}
@@ -385,7 +385,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 				catch (System.Exception ex)
 				{
 					// not a guid format.
-					pLog.Log(GetConfigValueErrorMsg("Guid", pKeyName, stringVal, defaultValue.ToString(), ex.Message), LogLevel.warm);
+					pLog.Log(GetConfigValueErrorMsg("Guid", pKeyName, stringVal, defaultValue.ToString(), ex.Message), LogLevel.Warn);
 				}
 			}
 			return retVal;

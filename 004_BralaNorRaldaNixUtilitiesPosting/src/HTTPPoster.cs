@@ -5,8 +5,6 @@ using System.Xml;
 using System.IO;
 using System.Text.RegularExpressions;
 
-using NorraTix = BralaNor.Logging;
-
 namespace BralaNor.RaldaNix.Utilities.Posting
 {
 	/// <summary>

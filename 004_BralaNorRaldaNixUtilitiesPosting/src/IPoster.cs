@@ -1,5 +1,3 @@
-using NorraTix = BralaNor.Logging;
-
 namespace BralaNor.RaldaNix.Utilities.Posting
 {
 	/// <summary>

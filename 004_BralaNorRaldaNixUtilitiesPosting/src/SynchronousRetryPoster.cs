@@ -1,7 +1,5 @@
 using System;
 
-using NorraTix=BralaNor.Logging;
-
 namespace BralaNor.RaldaNix.Utilities.Posting
 {
 	/// <summary>
