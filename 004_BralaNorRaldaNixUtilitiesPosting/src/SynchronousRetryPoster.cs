@@ -12,6 +12,17 @@ namespace BralaNor.RaldaNix.Utilities.Posting
         private TimeSpan _retryDelay;
         private int _iMaxSendAttempts;
 
+        /// <summary>
+        /// Wraps pUnderlyingPoster; the attempts and the delay go through their properties, so
+        /// their checks apply.
+        /// </summary>
+        public SynchronousRetryPoster(IPoster pUnderlyingPoster, int pMaxSendAttempts, TimeSpan pRetryDelay)
+        {
+            _underlyingPoster = pUnderlyingPoster;
+            MaxSendAttempts = pMaxSendAttempts;
+            RetryDelay = pRetryDelay;
+        }
+
         public TimeSpan RetryDelay
         {
             get { return _retryDelay; }
