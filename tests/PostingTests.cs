@@ -78,7 +78,7 @@ namespace NorraTix.Tests
         private static IPostInfo MakePost()
         {
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<Order><Item>bolt</Item></Order>");
+            doc.LoadXml("<?xml version=\"1.0\" encoding=\"iso-8859-1\"?><Order><Item>bolt</Item></Order>");
             return new PostInfoBuilder { Name = "orders.xml", Tag = "Order", Data = doc }.MakePostInfo();
         }
 
@@ -109,7 +109,9 @@ namespace NorraTix.Tests
             {
                 PostResult result = Send(new HttpPoster(), server.Address);
                 Assert.Equal(PostStatus.Success, result.Status);
-                Assert.Contains("<Item>bolt</Item>", Assert.Single(server.Bodies));
+                string body = Assert.Single(server.Bodies);
+                Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>", body);
+                Assert.Contains("<Item>bolt</Item>", body);
             }
         }
 

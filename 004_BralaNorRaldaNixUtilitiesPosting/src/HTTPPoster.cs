@@ -147,11 +147,14 @@ namespace BralaNor.RaldaNix.Utilities.Posting
             using (MemoryStream pStream = new MemoryStream())
             {
                 // The encoding given here sets the encoding attribute in the XML declaration and
-                // the bytes written, so it has to match the charset sent in ContentType.
+                // the bytes written, so it has to match the charset sent in ContentType. The
+                // document's own declaration is skipped, as the writer has written one.
                 XmlTextWriter pWriter = new XmlTextWriter(pStream, pEncoding);
                 pWriter.Formatting = Formatting.Indented;
                 pWriter.WriteStartDocument();
-                pDoc.WriteTo(pWriter);
+                foreach (XmlNode pNode in pDoc.ChildNodes)
+                    if (pNode.NodeType != XmlNodeType.XmlDeclaration)
+                        pNode.WriteTo(pWriter);
                 pWriter.WriteEndDocument();
                 // Flush before ToArray, otherwise buffered output in the writer would be missing
                 // from the array.
