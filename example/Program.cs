@@ -12,7 +12,7 @@ namespace Example
     /// </summary>
     public class Program
     {
-        public static int Main(string[] pArgs)
+        public static void Main(string[] pArgs)
         {
             Directory.CreateDirectory(ConfigManagerDll.LogFileDirectory);
             ILogWriter fileLog = CLog.MakeStandardLog("Example");
@@ -41,7 +41,9 @@ namespace Example
 
             Console.WriteLine("Status: " + result.Status);
             Console.WriteLine("Info: " + result.Info);
-            return result.Status == PostStatus.Success ? 0 : 1;
+            // Exit rather than return: on return, Mono can wait up to half a minute for an idle
+            // thread-pool worker that the failed connects left behind.
+            Environment.Exit(result.Status == PostStatus.Success ? 0 : 1);
         }
     }
 }
