@@ -26,6 +26,9 @@ class FormPostHandler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(reply)
 
+    def log_message(self, *args):
+        pass  # one line a post, printed above
+
 
 if __name__ == "__main__":
     HTTPServer(("127.0.0.1", int(sys.argv[1])), FormPostHandler).serve_forever()
