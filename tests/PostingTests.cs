@@ -16,6 +16,7 @@ namespace NorraTix.Tests
     public class PostingTests
     {
         private const string SuccessReply = "<FormPostResponse><Status>Success</Status></FormPostResponse>";
+        private const string RejectedReply = "<FormPostResponse><Status>Form rejected</Status></FormPostResponse>";
 
         /// <summary>
         /// An HttpListener on 127.0.0.1 that answers request n with replies[n], the last reply
@@ -118,7 +119,7 @@ namespace NorraTix.Tests
         [Fact]
         public void OtherStatusGivesServerErrorWithItsText()
         {
-            using (Server server = new Server(Reply("application/xml", "<FormPostResponse><Status>Form rejected</Status></FormPostResponse>")))
+            using (Server server = new Server(Reply("application/xml", RejectedReply)))
             {
                 PostResult result = Send(new HttpPoster(), server.Address);
                 Assert.Equal(PostStatus.ServerError, result.Status);
@@ -170,7 +171,7 @@ namespace NorraTix.Tests
                 Assert.Equal(PostStatus.Success, result.Status);
                 Assert.Equal(3, server.Bodies.Count);
             }
-            using (Server server = new Server(Reply("application/xml", "<FormPostResponse><Status>Form rejected</Status></FormPostResponse>")))
+            using (Server server = new Server(Reply("application/xml", RejectedReply)))
             {
                 PostResult result = Send(new SynchronousRetryPoster(new HttpPoster(), 3, TimeSpan.Zero), server.Address);
                 Assert.Equal(PostStatus.ServerError, result.Status);
