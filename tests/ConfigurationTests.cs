@@ -133,6 +133,8 @@ namespace NorraTix.Tests
             string existing = Path.GetTempPath().TrimEnd(sep);
             Assert.Equal(existing + sep, ConfigManagerDll.GetAppConfigDirectoryPath("AbsentDirKey", existing, true));
             Assert.Equal("TestLogs" + sep, ConfigManagerDll.LogFileDirectory);
+            Assert.Equal("Transfer" + sep, ConfigManagerDll.TransferDirectory);
+            Assert.Equal(Path.Combine(ConfigManagerDll.TempDirectory, "DownloadListManager") + sep, ConfigManagerDll.TempDLLMDirectory);
         }
     }
 }

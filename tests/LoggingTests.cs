@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BralaNor.RaldaNix.Utilities.Configuration;
 using NorraTix;
 using Xunit;
@@ -45,6 +46,7 @@ namespace NorraTix.Tests
             log.Log("info entry kept", LogLevel.Info);
             log.Log("trace entry with exception kept", LogLevel.Trace, new InvalidOperationException("boom"));
             ((CLog)log).Close();
+            log.Log("entry after close", LogLevel.Info);
 
             FileInfo file = Assert.Single(LogFiles(catalog));
             Assert.Matches("^" + catalog + @"\.\d+\.log\.txt$", file.Name);
@@ -54,6 +56,7 @@ namespace NorraTix.Tests
             Assert.Contains("info entry kept", text);
             Assert.Contains("trace entry with exception kept", text);
             Assert.Contains("EXCEPTION : boom", text);
+            Assert.DoesNotContain("entry after close", text);
         }
 
         [Fact]
@@ -70,6 +73,33 @@ namespace NorraTix.Tests
             Assert.Equal(2, files.Length);
             Assert.DoesNotContain(firstFile, files.Select(f => f.Name));
             Assert.Contains("entry 149 ", File.ReadAllText(files[1].FullName));
+        }
+
+        /// <summary>
+        /// A lost or broken entry shows only in some runs, so the same race is run 20 times.
+        /// </summary>
+        [Fact]
+        public void EntriesFromSeveralThreadsAreAllWrittenWhole()
+        {
+            for (int round = 0; round < 20; round++)
+            {
+                string catalog = NewCatalog("ThreadLog");
+                ILogWriter log = CLog.MakeStandardLog(catalog);
+                Barrier start = new Barrier(4);
+                Thread[] threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+                {
+                    start.SignalAndWait();
+                    for (int i = 0; i < 12; i++)
+                        log.Log("thread " + t + " entry " + i, LogLevel.Info);
+                })).ToArray();
+                foreach (Thread thread in threads) thread.Start();
+                foreach (Thread thread in threads) thread.Join();
+                ((CLog)log).Close();
+
+                string[] lines = File.ReadAllLines(Assert.Single(LogFiles(catalog)).FullName);
+                Assert.Equal(49, lines.Length);
+                Assert.All(lines.Skip(1), line => Assert.Matches(@" Info +: thread \d entry \d+$", line));
+            }
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 				this._configDoc.Load(fs);
 				fs.Close();
 			}
-			catch (Exception _e){ throw _e; }
+			catch (Exception _e){ if (fs != null) fs.Close(); throw _e; }
 
 			this._appSettingsNode = this._configDoc.SelectSingleNode("//configuration/appSettings");
 			// A missing appSettings element is only created in memory. The file is unchanged until
@@ -740,7 +740,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		{
 			get
 			{
-				return GetAppConfigDirectoryPath("TransferDirectory", Path.Combine(TempDirectory, "DownloadListManager") + DirSeparator);
+				return GetAppConfigDirectoryPath("TempDLLMDirectory", Path.Combine(TempDirectory, "DownloadListManager") + DirSeparator);
 			}
 		}
 		public static string TransferDirectory
@@ -943,7 +943,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			RequireReflectedObject(tabletDataType, "Could not find type TabletData");
 			System.Reflection.MethodInfo tabletDataGetTabletIDMethod = tabletDataType.GetMethod("GetTabletIDFromDatabaseIfPossible", 
 				System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-			RequireReflectedObject(tabletDataType, "Could not find TabletData.GetTabletIDFromDatabaseIfPossible()");
+			RequireReflectedObject(tabletDataGetTabletIDMethod, "Could not find TabletData.GetTabletIDFromDatabaseIfPossible()");
 			return (string) tabletDataGetTabletIDMethod.Invoke(null, new object[]{GetDoNothingLog()});
 		}
 

@@ -266,9 +266,10 @@ namespace NorraTix
             InitStreamWriter();
 
             // The constructor still throws if the primary location failed, even when the fallback
-            // file opened.
+            // file opened, which is closed first.
             if (null != deferredException)
             {
+                CloseCurrentLog();
                 EventLogAdd(deferredException);
                 throw new Exception("Could not create log file in location " + curLog + ". Exception was: " + deferredException);
             }
@@ -597,7 +598,7 @@ namespace NorraTix
         // Log the given message to the output file if the supplied level is enabled
         public override void Log(String msg, LogLevel msgLevel, Exception ex, bool forceLogging)
         {
-            String logString = GetFormattedOutputString(msg, msgLevel, ex, forceLogging, MyLoggingLevel, sw.NewLine);
+            String logString = GetFormattedOutputString(msg, msgLevel, ex, forceLogging, MyLoggingLevel, Environment.NewLine);
             if (null != logString)
             {
                 try
@@ -606,12 +607,16 @@ namespace NorraTix
                     // one entry before it rolls.
                     Roll();
 
-                    // Write to file handling access conflicts 
-                    TextWriter tw = TextWriter.Synchronized(sw);
-                    tw.WriteLine(logString);
-                    // Each entry is flushed right away so it is on disk even if the process ends
-                    // abruptly.
-                    tw.Flush();
+                    // Write to file handling access conflicts: the lock is the one CloseCurrentLog
+                    // takes to swap the writer, so writes never overlap or reach a closed writer
+                    lock (this)
+                    {
+                        TextWriter tw = TextWriter.Synchronized(sw);
+                        tw.WriteLine(logString);
+                        // Each entry is flushed right away so it is on disk even if the process ends
+                        // abruptly.
+                        tw.Flush();
+                    }
 
                 }
                 catch (Exception e)

@@ -133,6 +133,8 @@ namespace BralaNor.RaldaNix.Utilities.Posting
                 // pEx.Status tells name-resolution, timeout and protocol failures apart in the
                 // log.
                 pLog.Log(String.Format("Caught WebException Status={0}", pEx.Status), NorraTix.LogLevel.Warn, pEx);
+                // An HTTP error status carries its reply here; closing it frees the connection.
+                if (pEx.Response != null) pEx.Response.Close();
                 return new PostResult(PostStatus.TransportError, pEx.Message);
             }
             finally
