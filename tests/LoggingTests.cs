@@ -76,7 +76,8 @@ namespace NorraTix.Tests
         }
 
         /// <summary>
-        /// A lost or broken entry shows only in some runs, so the same race is run 20 times.
+        /// A lost or broken entry shows only in some runs, so the same race is run 20 times. The
+        /// 48 entries stay under App.config's LogFileMaxLen, so each round keeps one file.
         /// </summary>
         [Fact]
         public void EntriesFromSeveralThreadsAreAllWrittenWhole()
