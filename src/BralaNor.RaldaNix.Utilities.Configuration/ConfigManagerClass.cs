@@ -40,7 +40,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 				this._configDoc.Load(fs);
 				fs.Close();
 			}
-			catch (Exception _e){ if (fs != null) fs.Close(); throw _e; }
+			catch (Exception e){ if (fs != null) fs.Close(); throw e; }
 
 			this._appSettingsNode = this._configDoc.SelectSingleNode("//configuration/appSettings");
 			// A missing appSettings element is only created in memory. The file is unchanged until
@@ -121,10 +121,10 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			// what they expect, so each call saves at most once.
 			if (settingsNode == null)
 			{
-				XmlElement settingsNode2 = this._configDoc.CreateElement("add");
-				settingsNode2.SetAttribute("key", key);
-				settingsNode2.SetAttribute("value", newValue);
-				this._appSettingsNode.AppendChild(settingsNode2);
+				XmlElement newSettingsNode = this._configDoc.CreateElement("add");
+				newSettingsNode.SetAttribute("key", key);
+				newSettingsNode.SetAttribute("value", newValue);
+				this._appSettingsNode.AppendChild(newSettingsNode);
 				// The file is saved before the in-memory collection changes. If Save throws,
 				// Settings still matches the disk.
 				this._configDoc.Save(this._configPath);
@@ -179,13 +179,11 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		{
 			// Invalid text throws from Convert.ToInt32 here; only the overload that takes a log
 			// falls back to the default.
-			int ret = System.Convert.ToInt32( this.GetValue(pKeyName, defaultValue.ToString()) );
-			return ret;
+			return System.Convert.ToInt32( this.GetValue(pKeyName, defaultValue.ToString()) );
 		}
 		public float GetValue(string pKeyName, float defaultValue)
 		{
-			float ret = System.Single.Parse( this.GetValue(pKeyName, defaultValue.ToString()) );
-			return ret;
+			return System.Single.Parse( this.GetValue(pKeyName, defaultValue.ToString()) );
 		}
 		public System.Guid GetValue(string pKeyName, System.Guid defaultValue)
 		{
@@ -198,8 +196,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			{
 				try
 				{
-					System.Guid newGuid = new System.Guid(stringVal);
-					retVal = newGuid;
+					retVal = new System.Guid(stringVal);
 				}
 				catch(System.Exception )
 				{
@@ -211,8 +208,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		}
 		public bool GetValue(string pKeyName, bool defaultValue)
 		{
-			bool ret = System.Convert.ToBoolean( GetValue(pKeyName, defaultValue.ToString()) );
-			return ret;
+			return System.Convert.ToBoolean( GetValue(pKeyName, defaultValue.ToString()) );
 		}
 		#region Public STATIC Funcs
 
@@ -261,7 +257,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 				return overrideVal;
 
 			// next, try the collection key 'pKeyName'
-			string value = (string)pCollection[pKeyName];
+			string value = pCollection[pKeyName];
 	
 			if (value != null)
 				retVal = value;
@@ -289,8 +285,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		}
 		public static int GetAppConfigValue(string pKeyName, int defaultValue)
 		{
-			int ret = System.Convert.ToInt32( GetAppConfigValue(pKeyName, defaultValue.ToString()) );
-			return ret;
+			return System.Convert.ToInt32( GetAppConfigValue(pKeyName, defaultValue.ToString()) );
 		}
 		public static int GetAppConfigValue(string pKeyName, int defaultValue, ILogWriter pLog)
 		{
@@ -310,8 +305,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		{
 			// Both the default's text and the parse use the current culture, so a decimal written
 			// in another culture's format throws here.
-			float ret = System.Single.Parse( GetAppConfigValue(pKeyName, defaultValue.ToString()) );
-			return ret;
+			return System.Single.Parse( GetAppConfigValue(pKeyName, defaultValue.ToString()) );
 		}
 		public static float GetAppConfigValue(string pKeyName, float defaultValue, ILogWriter pLog)
 		{
@@ -329,8 +323,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		}
 		public static bool GetAppConfigValue(string pKeyName, bool defaultValue)
 		{
-			bool ret = System.Convert.ToBoolean( GetAppConfigValue(pKeyName, defaultValue.ToString()) );
-			return ret;
+			return System.Convert.ToBoolean( GetAppConfigValue(pKeyName, defaultValue.ToString()) );
 		}
 		public static bool GetAppConfigValue(string pKeyName, bool defaultValue, ILogWriter pLog)
 		{
@@ -357,8 +350,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			{
 				try
 				{
-					System.Guid newGuid = new System.Guid(stringVal);
-					retVal = newGuid;
+					retVal = new System.Guid(stringVal);
 				}
 				catch (System.Exception )
 				{
@@ -379,8 +371,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			{
 				try
 				{
-					System.Guid newGuid = new System.Guid(stringVal);
-					retVal = newGuid;
+					retVal = new System.Guid(stringVal);
 				}
 				catch (System.Exception ex)
 				{
@@ -392,7 +383,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		}
 		private static string GetConfigValueErrorMsg(string pType, string pKeyName, string pConfigValue, string pDefaultValue, string pExMsg)
 		{
-			return "GetAppConfigValue: Exception thrown converting string (" + pConfigValue + ") to " + pType + ", returning default (" + pDefaultValue.ToString() + ") instead.  KeyName = " + pKeyName + ". Ex = " + pExMsg;
+			return "GetAppConfigValue: Exception thrown converting string (" + pConfigValue + ") to " + pType + ", returning default (" + pDefaultValue + ") instead.  KeyName = " + pKeyName + ". Ex = " + pExMsg;
 		}
 
 
@@ -408,9 +399,9 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			string[] retVal = defaultValue;
 			// A null default makes "key absent" distinguishable from "key empty". "DWG;DXF" gives
 			// two items, while an empty value gives one empty item, not the default.
-			string colonListString = GetAppConfigValue(pKeyName, (string)null);
-			if (colonListString != null)
-				retVal = colonListString.Split(pListDelimChar);
+			string listString = GetAppConfigValue(pKeyName, (string)null);
+			if (listString != null)
+				retVal = listString.Split(pListDelimChar);
 			return retVal;
 		}
 		public static string LogFileDirectoryForServer
@@ -519,18 +510,18 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		{
 			get
 			{
-				bool _isClient = false;
+				bool isClient = false;
 
 				// An explicit IsClient key wins; only when it is empty or absent does the presence
 				// of the client folder decide. A non-boolean value throws.
-				string _clientStr = GetAppConfigValue("IsClient", "");
-				if (_clientStr != "")
-					_isClient = System.Convert.ToBoolean( _clientStr );
+				string clientStr = GetAppConfigValue("IsClient", "");
+				if (clientStr != "")
+					isClient = System.Convert.ToBoolean( clientStr );
 				else
 					// base decision on folder presence
-					_isClient = Directory.Exists(ClientRootDirectory);
+					isClient = Directory.Exists(ClientRootDirectory);
 
-				return _isClient;
+				return isClient;
 			}
 		}
 		public static string BralaNorRoot
@@ -815,8 +806,7 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 			get
 			{
 				string[] stdDefaults = { "DWG", "DXF", "VDF", "VDI", "WMF", "EMF" };
-				string[] retVal = GetAppConfigValue("CadFileExtensions", stdDefaults);
-				return retVal;
+				return GetAppConfigValue("CadFileExtensions", stdDefaults);
 			}
 		}
 		#endregion
@@ -986,10 +976,10 @@ namespace BralaNor.RaldaNix.Utilities.Configuration
 		{
 			if (pObj == null)
 			{
-				System.Diagnostics.EventLog _appLog = new System.Diagnostics.EventLog("Application");
-				_appLog.Source = "NorraTix";
-				_appLog.WriteEntry("TabletDBProxy : " + pMessage, System.Diagnostics.EventLogEntryType.Error);
-				_appLog.Close();
+				System.Diagnostics.EventLog appLog = new System.Diagnostics.EventLog("Application");
+				appLog.Source = "NorraTix";
+				appLog.WriteEntry("TabletDBProxy : " + pMessage, System.Diagnostics.EventLogEntryType.Error);
+				appLog.Close();
 				throw new System.ApplicationException(pMessage);
 			}
 		}
