@@ -145,7 +145,6 @@ namespace BralaNor.RaldaNix.Utilities.Posting
 
         private byte[] GetXmlContent(XmlDocument pDoc, Encoding pEncoding)
         {
-            byte[] data;
             using (MemoryStream pStream = new MemoryStream())
             {
                 // The encoding given here sets the encoding attribute in the XML declaration and
@@ -162,9 +161,8 @@ namespace BralaNor.RaldaNix.Utilities.Posting
                 // from the array.
                 pWriter.Flush();
 
-                data = pStream.ToArray();
+                return pStream.ToArray();
             }
-            return data;
         }
 
         private void SendXmlData(HttpWebRequest pRequest, IHttpPostDestination pDest, XmlDocument pData, NorraTix.ILogWriter pLog)

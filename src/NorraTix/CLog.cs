@@ -107,8 +107,7 @@ namespace NorraTix
                         // EXCEPTION and STACK lines are indented by it so they line up under the
                         // message text.
                         int padLen = logString.Length - msg.Length;
-                        string blanks = "";
-                        blanks = blanks.PadRight(padLen, ' ');
+                        string blanks = "".PadRight(padLen, ' ');
                         logString += newLineChars + blanks + " " + "EXCEPTION" + " : " + GetExceptionText(ex) + newLineChars 
                                                                         + blanks + " " + "STACK" + " : " + ex.StackTrace;
                     }
@@ -357,9 +356,7 @@ namespace NorraTix
         {
             #region Locate our Location and Base Name
             // Ensure valid name
-            string sepString = Path.DirectorySeparatorChar.ToString();
-            char[] sepString2 = sepString.ToCharArray();
-            int pathEnd = fullName.LastIndexOfAny(sepString2);
+            int pathEnd = fullName.LastIndexOf(Path.DirectorySeparatorChar);
 
             string newName = null;
             if (pathEnd > -1)
